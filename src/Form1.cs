@@ -53,12 +53,12 @@ namespace FirmwareUpdater
             InitializeComponent();
             // The log folder sits under the common application data folder, so every user account
             // on the machine writes to the same UpdateTrace.log.
-            DirectoryInfo dirLogFolder = new DirectoryInfo(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\ExampleVendor\\FimrwareUpdater");
+            DirectoryInfo dirLogFolder = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "ExampleVendor", "FimrwareUpdater"));
             if (!dirLogFolder.Exists)
             {
-                Directory.CreateDirectory(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\ExampleVendor\\FimrwareUpdater");
+                Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "ExampleVendor", "FimrwareUpdater"));
             }
-            MyTraceListener listener1 = new MyTraceListener(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "\\ExampleVendor\\FimrwareUpdater\\UpdateTrace.log");
+            MyTraceListener listener1 = new MyTraceListener(Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "ExampleVendor", "FimrwareUpdater", "UpdateTrace.log"));
             // Only the DateTime option is set, so each trace line carries a timestamp and no other
             // context.
             listener1.TraceOutputOptions = TraceOptions.DateTime;
@@ -204,7 +204,7 @@ namespace FirmwareUpdater
 						// sent.
 						if (global::FirmwareUpdater.Properties.Settings.Default.UnlockCommandFile.Length > 1)
 						{
-							mPrinter.sFile = Application.StartupPath + "\\" + global::FirmwareUpdater.Properties.Settings.Default.UnlockCommandFile;
+							mPrinter.sFile = Path.Combine(Application.StartupPath, global::FirmwareUpdater.Properties.Settings.Default.UnlockCommandFile);
 							if (System.IO.File.Exists(mPrinter.sFile))
 							{
 								trace.TraceEvent(TraceEventType.Information, 1, "Sending Unlock Command File: " + mPrinter.sFile);
@@ -223,7 +223,7 @@ namespace FirmwareUpdater
 
 						// The unlock file and the firmware file are both sent through
 						// PrintRawFile, so sFile must be set before each call.
-						mPrinter.sFile = Application.StartupPath + "\\" + global::FirmwareUpdater.Properties.Settings.Default.LexFirmwareFile;
+						mPrinter.sFile = Path.Combine(Application.StartupPath, global::FirmwareUpdater.Properties.Settings.Default.LexFirmwareFile);
 
 						trace.TraceEvent(TraceEventType.Information, 1, "Sending FW File " + mPrinter.sFile);
 						trace.Flush(); 
@@ -249,7 +249,7 @@ namespace FirmwareUpdater
 							DoesFWNeedUpdating(firmwareVer, global::FirmwareUpdater.Properties.Settings.Default.FirmwareVer))
 					{
                         backgroundWorkerUpdateFirmware.ReportProgress(75, nAttempt.ToString());
-                        mPrinter.sFile = Application.StartupPath + "\\" + global::FirmwareUpdater.Properties.Settings.Default.FirmwareFile;
+                        mPrinter.sFile = Path.Combine(Application.StartupPath, global::FirmwareUpdater.Properties.Settings.Default.FirmwareFile);
 						trace.TraceEvent(TraceEventType.Information, 1, "Sending FW File " + mPrinter.sFile);
 						trace.Flush(); 
 						
@@ -408,10 +408,12 @@ namespace FirmwareUpdater
                 int nYear1, nYear2, nMonth1, nMonth2, nDay1, nDay2;
 
                 // Convert.ToInt32 on a char yields its character code, which keeps digits in their
-                // numeric order. Only a larger first character returns here; an equal or smaller
-                // one falls through to the later checks.
+                // numeric order. A larger first character returns false and a smaller one true;
+                // an equal one falls through to the later checks.
                 if (Convert.ToInt32(sInstalled[0]) > Convert.ToInt32(sOnDisc[0])) // Test kernel
                     return false;
+                if (Convert.ToInt32(sInstalled[0]) < Convert.ToInt32(sOnDisc[0]))
+                    return true;
 
 
                 // Strings longer than three characters compare characters 2 and 3; shorter ones
