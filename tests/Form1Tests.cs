@@ -18,6 +18,7 @@ namespace FirmwareUpdater.Tests
         static readonly string Outdated = Window.Status(OldFirmware, OldLexFirmware);
         static readonly string Current = Window.Status(Settings.Default.FirmwareVer, Settings.Default.LexFirmwareVer);
         static readonly string Driver = Settings.Default.PrinterDriver;
+        static readonly string[] FirmwareFiles = { Settings.Default.UnlockCommandFile, Settings.Default.LexFirmwareFile, Settings.Default.FirmwareFile };
 
         [Fact]
         public void StartWritesItsLinesToTheLogWithTheirTime()
@@ -121,15 +122,14 @@ namespace FirmwareUpdater.Tests
         /// </summary>
         static string[] PutFirmwareBesideTheHost()
         {
-            var files = new[] { Settings.Default.UnlockCommandFile, Settings.Default.LexFirmwareFile, Settings.Default.FirmwareFile };
-            foreach (string file in files)
+            foreach (string file in FirmwareFiles)
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(Application.StartupPath, file), true);
-            return files.Select(file => File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file))).ToArray();
+            return FirmwareFiles.Select(file => File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file))).ToArray();
         }
 
         static void RemoveFirmwareBesideTheHost()
         {
-            foreach (string file in new[] { Settings.Default.UnlockCommandFile, Settings.Default.LexFirmwareFile, Settings.Default.FirmwareFile })
+            foreach (string file in FirmwareFiles)
                 File.Delete(Path.Combine(Application.StartupPath, file));
         }
 
