@@ -53,13 +53,13 @@ namespace FirmwareUpdater.Tests
         }
 
         [Theory]
-        [InlineData("I1.05 01/15/2017LEXFW-021017.02\n", true, "<b><font Size = \"12\">Firmware NEEDS updating!</font></b>",
+        [InlineData("I" + OldFirmware + OldLexFirmware + "\n", true, "<b><font Size = \"12\">Firmware NEEDS updating!</font></b>",
             "<font Color = \"Red\">1.05 01/15/2017</font> <font Color = \"Red\">(LEXFW-021017.02)</font>",
             "Latest Version<br/><span align=\"left\" width=\"10\"></span>1.07 03/07/2018 (LEXFW-021118.05)",
             "To update firmware click the \"Update Firmware\" button below.")]
         [InlineData("I1.07 03/07/2018LEXFW-021118.05\n", false, "<b><font Size = \"12\">Firmware is already updated.</font></b>",
             "Current Version<br/><span align=\"left\" width=\"10\"></span>1.07 03/07/2018 (LEXFW-021118.05)<br/>")]
-        [InlineData("I1.07 03/07/2018LEXFW-021017.02\n", true, "Firmware NEEDS updating!",
+        [InlineData("I1.07 03/07/2018" + OldLexFirmware + "\n", true, "Firmware NEEDS updating!",
             "</span>1.07 03/07/2018 <font Color = \"Red\">(LEXFW-021017.02)</font>")]
         [InlineData("I1.07 03/07", false, "Error: Cannot communicate with printer.")]
         [InlineData(null, false, "Error: Cannot communicate with printer.")]

@@ -95,11 +95,11 @@ namespace DevComponents.DotNetBar
                 }
                 else
                 {
-                    int width = TextRenderer.MeasureText(e.Graphics, token.Value, font, Size.Empty, flags).Width;
-                    if (char.IsWhiteSpace(token.Value[0]))
-                        width = TextRenderer.MeasureText(e.Graphics, "a a", font, Size.Empty, flags).Width -
-                                TextRenderer.MeasureText(e.Graphics, "aa", font, Size.Empty, flags).Width;
-                    else if (x > 0 && x + width > Width)
+                    bool space = char.IsWhiteSpace(token.Value[0]);
+                    int width = space ? TextRenderer.MeasureText(e.Graphics, "a a", font, Size.Empty, flags).Width -
+                                        TextRenderer.MeasureText(e.Graphics, "aa", font, Size.Empty, flags).Width
+                                      : TextRenderer.MeasureText(e.Graphics, token.Value, font, Size.Empty, flags).Width;
+                    if (!space && x > 0 && x + width > Width)
                     {
                         lines.Add(new List<Piece>());
                         widths.Add(x = 0);
