@@ -645,8 +645,9 @@ namespace FirmwareUpdater
 
         /// <summary>
         /// Both buttons are disabled before the worker starts, so it cannot be started again while
-        /// busy, which BackgroundWorker rejects, and the form cannot be closed mid-update. The
-        /// printer name is read here on the UI thread and handed over as the argument.
+        /// busy, which BackgroundWorker rejects, and the form cannot be closed mid-update; the title
+        /// bar's close is refused in Form1_FormClosing. The printer name is read here on the UI
+        /// thread and handed over as the argument.
         /// </summary>
         private void buttonX1_Click(object sender, EventArgs e)
         {
@@ -675,6 +676,11 @@ namespace FirmwareUpdater
         private void buttonX2_Click(object sender, EventArgs e)
         {
             Close();
+        }
+
+        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            e.Cancel = backgroundWorkerUpdateFirmware.IsBusy;
         }
 
 
@@ -816,6 +822,7 @@ namespace FirmwareUpdater
             this.Name = "Form1";
             this.Text = "LX900 Firmware Updater";
             this.Load += new System.EventHandler(this.Form1_Load);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.Form1_FormClosing);
             this.ResumeLayout(false);
             this.PerformLayout();
 

@@ -155,6 +155,8 @@ namespace FirmwareUpdater.Tests
                 using (var window = new Window().Printer("P1", Driver, Outdated).Start())
                 {
                     var captions = StartUpdate(window);
+                    window.Get(form => { form.Close(); return 0; });   // as the title bar's close
+                    Assert.False(window.Closed(1));
                     Window.Until(() => window.Received("P1").Contains(firmware[2]), 200);
                     window.SetStatus("P1", Current);
                     Window.Until(() => window.Message.Contains("Firmware update Successful!"), 200);
@@ -202,7 +204,7 @@ namespace FirmwareUpdater.Tests
 
         [Theory]
         [InlineData("2.01 01/01/2017", "1.07 03/07/2018", false)]   // first character larger
-        [InlineData("1.09 01/01/2020", "2.01 01/01/2019", true)]    // first character smaller
+        [InlineData("1.19 01/01/2020", "2.01 01/01/2019", true)]    // first character smaller, character 2 larger
         [InlineData("1.17 01/01/2017", "1.07 03/07/2018", false)]   // character 2 larger
         [InlineData("1.06 01/01/2020", "1.07 03/07/2018", true)]    // character 3 smaller
         [InlineData("1.07 12/31/2017", "1.07 03/07/2018", true)]    // year first
