@@ -644,16 +644,18 @@ namespace FirmwareUpdater
         }
 
         /// <summary>
-        /// Both buttons are disabled before the worker starts, so it cannot be started again while
-        /// busy, which BackgroundWorker rejects, and the form cannot be closed mid-update; the title
-        /// bar's close is refused in Form1_FormClosing. The printer name is read here on the UI
-        /// thread and handed over as the argument.
+        /// Both buttons and the printer list are disabled before the worker starts, so it cannot be
+        /// started again while busy, which BackgroundWorker rejects, another printer's status cannot
+        /// replace the result, and the form cannot be closed mid-update; the title bar's close is
+        /// refused in Form1_FormClosing. The printer name is read here on the UI thread and handed
+        /// over as the argument.
         /// </summary>
         private void buttonX1_Click(object sender, EventArgs e)
         {
             this.labelXMsg.Text = "";
             buttonX1.Enabled = false;
             buttonX2.Enabled = false;
+            comboBoxExPrinters.Enabled = false;
             progressBarXUpdating.Visible = true;
             string printerName = comboBoxExPrinters.Items[comboBoxExPrinters.SelectedIndex].ToString();
             backgroundWorkerUpdateFirmware.RunWorkerAsync(printerName);
@@ -667,9 +669,10 @@ namespace FirmwareUpdater
         private void backgroundWorkerUpdateFirmware_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             progressBarXUpdating.Visible = false;
-            // Only the close button is re-enabled here; UpdateUI decides whether the update button
-            // comes back.
+            // Only the close button and the printer list are re-enabled here; UpdateUI decides
+            // whether the update button comes back.
             buttonX2.Enabled = true;
+            comboBoxExPrinters.Enabled = true;
             UpdateUI(true);
         }
 

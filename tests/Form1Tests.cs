@@ -184,7 +184,9 @@ namespace FirmwareUpdater.Tests
                 using (var window = new Window().Printer("P1", Driver, Window.Status(Settings.Default.FirmwareVer, OldLexFirmware)).Start())
                 {
                     StartUpdate(window);
+                    Assert.False(window.Get(form => window.Field<Control>("comboBoxExPrinters").Enabled));   // no other printer can be chosen mid-update
                     Window.Until(() => window.Message.Contains("Firmware update FAILED!"), 200);
+                    Assert.True(window.Get(form => window.Field<Control>("comboBoxExPrinters").Enabled));
                     Assert.Equal(firmware[0] + firmware[1], window.Received("P1"));
                     Assert.True(window.UpdateEnabled);
                 }
