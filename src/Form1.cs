@@ -594,8 +594,6 @@ namespace FirmwareUpdater
         {
             trace.TraceEvent(TraceEventType.Information, 1, "form loaded");
             
-            System.Reflection.Assembly assem = System.Reflection.Assembly.GetExecutingAssembly();
-
             // Search thru all printers and see if we have a driver match
             ObjectQuery pq = new ObjectQuery("select * from Win32_Printer");
             // Default authentication with impersonation makes the local WMI query run under the
